@@ -3,7 +3,7 @@ using System.Windows.Threading;
 
 namespace WelmeTia
 {
-    public class NxAudioDeviceState : SellaTorInt
+    public class NxAudioDeviceState : IWavesControlInt
     {
         public event IntValueChangedDelegate ValueChanged;
         public double Resolution { get; set; }

@@ -1,0 +1,8 @@
+using System.Windows.Controls;
+
+namespace WelmeTia.Controls
+{
+    public class ButtonControl : Button
+    {
+    }
+}
