@@ -33,6 +33,13 @@ namespace WelmeTia
             }
         }
 
+        // the address with its scheme and host replaced by the ServerUrl setting, when that is set
+        public static string GetServerUrl(string url)
+        {
+            string server = RegProperties.ServerUrl;
+            return string.IsNullOrEmpty(server) ? url : server.TrimEnd('/') + new Uri(url).PathAndQuery;
+        }
+
         public static void LogAppend(string text)
         {
             try

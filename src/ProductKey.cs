@@ -159,7 +159,7 @@ namespace WelmeTia
             get
             {
                 const string url = @"https://register.vendor.example/ExternalActivation/BuyLicense/GetUrl";
-                return url;
+                return AppHelper.GetServerUrl(url);
             }
         }
 
@@ -168,7 +168,7 @@ namespace WelmeTia
             get
             {
                 const string url = @"https://register.vendor.example/ExternalActivation/ActivateLicense/Activate";
-                return url;
+                return AppHelper.GetServerUrl(url);
             }
         }
         public static VerifyStatus VerifyKey(string key)

@@ -31,6 +31,13 @@ namespace WelmeTia
             set { SetValue("UpdateDownloadUrl", value); }
         }
 
+        // the update and licence servers' scheme and host, in place of the vendor's
+        public static string ServerUrl
+        {
+            get { return GetValue("ServerUrl"); }
+            set { SetValue("ServerUrl", value); }
+        }
+
         private static string GetValue(string name)
         {
             using (RegistryKey key = Registry.CurrentUser.OpenSubKey(m_KeyPath))

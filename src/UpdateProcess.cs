@@ -56,7 +56,7 @@ namespace WelmeTia
 
         public static string CheckUpdatesUrl
         {
-            get { return @"https://register.updates.example/Autoupdate/Updates/CheckUpdates"; }
+            get { return AppHelper.GetServerUrl(@"https://register.updates.example/Autoupdate/Updates/CheckUpdates"); }
         }
 
         public static void CheckUpdatesOnBackground()
