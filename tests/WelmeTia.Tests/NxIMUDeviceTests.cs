@@ -32,5 +32,35 @@ namespace WelmeTia.Tests
             Assert.Equal(1u, name.Index);
             Assert.Equal("Desk", TestApi.Text(name.BLEName));
         }
+
+        [Fact]
+        public void FirmwareVersionsBatteryAndActiveDeviceComeFromTheService()
+        {
+            MaxxAudioProAPI.SetChunk(ChunkValueType.NxIMUFirmwareAppVersion, new byte[] { 3, 7 });
+            MaxxAudioProAPI.SetChunk(ChunkValueType.NxIMUFirmwareBootVersion, new byte[] { 1, 2 });
+            MaxxAudioProAPI.SetValue(APIValueType.NxIMUDeviceBatteryLevel, 80);
+            MaxxAudioProAPI.SetValue(APIValueType.NxIMUDevice, 1);
+
+            NxIMUDevice.IMUFirmwareAppVersion app = NxIMUDevice.GetIMUFirmwareAppVersion();
+            NxIMUDevice.IMUFirmwareBootVersion boot = NxIMUDevice.GetIMUFirmwareBootVersion();
+
+            Assert.Equal(new[] { 3, 7, 1, 2 }, new[] { app.m_nAppMajorVersion, app.m_nAppMinorVersion, boot.m_nBootMajorVersion, boot.m_nBootMinorVersion }.Select(b => (int)b));
+            Assert.Equal(80, NxIMUDevice.GetIMUDeviceBatteryLevel());
+            Assert.Equal(1, NxIMUDevice.GetIMUDevice());
+        }
+
+        [Fact]
+        public void IdentifyAndCalibrationLandForTheIndex()
+        {
+            Assert.True(NxIMUDevice.SetIMUDeviceIdentify(2));
+            Assert.True(NxIMUDevice.SetIMUDeviceAutoCalibration(3));
+
+            NxIMUDevice.IMUDeviceState identify = TestApi.Chunk<NxIMUDevice.IMUDeviceState>(ChunkValueType.NxIMUDeviceIdentify);
+            NxIMUDevice.IMUDeviceState calibration = TestApi.Chunk<NxIMUDevice.IMUDeviceState>(ChunkValueType.NxIMUDeviceAutoCalibration);
+            Assert.Equal(2u, identify.Index);
+            Assert.True(identify.State);
+            Assert.Equal(3u, calibration.Index);
+            Assert.True(calibration.State);
+        }
     }
 }
