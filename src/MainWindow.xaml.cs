@@ -90,7 +90,14 @@ namespace WelmeTia
 
         private void NxJackSenseState_ValueChanged(IWavesControlInt sender, int value)
         {
-            lblHeadphones.Content = AppHelper.GetResource(value != 0 ? "Headphones_Connected_Text" : "Headphones_Disconnected_Text");
+            try
+            {
+                lblHeadphones.Content = AppHelper.GetResource(value != 0 ? "Headphones_Connected_Text" : "Headphones_Disconnected_Text");
+            }
+            catch (Exception ex)
+            {
+                AppHelper.ErrorHandler(ex, true);
+            }
         }
 
         private void rbCamera_Checked(object sender, RoutedEventArgs e)
@@ -144,7 +151,14 @@ namespace WelmeTia
 
         private void NxTracker_TrackerHeadChanged(float[] values)
         {
-            lblTrackerHead.Content = string.Join("  ", values);
+            try
+            {
+                lblTrackerHead.Content = string.Join("  ", values);
+            }
+            catch (Exception ex)
+            {
+                AppHelper.ErrorHandler(ex, true);
+            }
         }
 
         private void cmdSweetSpot_Click(object sender, RoutedEventArgs e)
@@ -258,12 +272,26 @@ namespace WelmeTia
 
         private void cmdAbout_Click(object sender, RoutedEventArgs e)
         {
-            new About() { Owner = this }.ShowDialog();
+            try
+            {
+                new About() { Owner = this }.ShowDialog();
+            }
+            catch (Exception ex)
+            {
+                AppHelper.ErrorHandler(ex, true);
+            }
         }
 
         private void cmdUpdate_Click(object sender, RoutedEventArgs e)
         {
-            new Update() { Owner = this }.ShowDialog();
+            try
+            {
+                new Update() { Owner = this }.ShowDialog();
+            }
+            catch (Exception ex)
+            {
+                AppHelper.ErrorHandler(ex, true);
+            }
         }
     }
 }
