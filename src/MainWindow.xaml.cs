@@ -56,9 +56,10 @@ namespace WelmeTia
         private void ShowLicence()
         {
             int days = ProductKey.TrialDays();
-            bool licensed = ProductKey.IsActivated || days > 0;
+            bool activated = ProductKey.IsActivated;
+            bool licensed = activated || days > 0;
 
-            if (ProductKey.IsActivated)
+            if (activated)
             {
                 lblLicence.Content = AppHelper.GetResource("Activation_Activated_Text");
             }
