@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using MaxxAudioPro;
 using Xunit;
 
@@ -15,23 +16,44 @@ namespace WelmeTia.Tests
             MaxxAudioProAPI.Reset();
         }
 
-        // the reader's constructor finds the program's folder through a Windows file: URI that Mono
-        // can't parse, so the files' versions are read here through GetVersionFromFile itself
-        [Fact]
-        public void VersionIsReadFromBytes16And17OfAFirmwareFile()
+        static uint[] VersionBesideProgram(string fileName)
         {
-            string path = Path.GetTempFileName();
-            byte[] data = new byte[20];
-            data[16] = 5;
-            data[17] = 2;
-            File.WriteAllBytes(path, data);
+            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, fileName);
             uint major = 0, minor = 0;
-
             Assert.True(NxIMUFirmwareReader.GetVersionFromFile(path, ref major, ref minor));
-            Assert.Equal(new uint[] { 2, 5 }, new[] { major, minor });
+            return new[] { major, minor };
+        }
 
-            File.Delete(path);
-            Assert.False(NxIMUFirmwareReader.GetVersionFromFile(path, ref major, ref minor));
+        static void SetField(NxIMUFirmwareReader reader, string name, uint value)
+        {
+            typeof(NxIMUFirmwareReader).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(reader, value);
+        }
+
+        // the reader's constructor finds the program's folder through a Windows file: URI that Mono
+        // can't parse, so the shipped files' versions are read with GetVersionFromFile and put into its fields
+        [Fact]
+        public void ShippedFirmwareFilesDecideWhetherTheDeviceIsUpdated()
+        {
+            uint[] app = VersionBesideProgram("Imu_App_Firmware");
+            uint[] boot = VersionBesideProgram("Imu_Boot_Firmware");
+            Assert.Equal(new uint[] { 1, 2 }, app);
+            Assert.Equal(new uint[] { 1, 1 }, boot);
+
+            NxIMUFirmwareReader reader = new NxIMUFirmwareReader();
+            SetField(reader, "m_appMajorVersion", app[0]);
+            SetField(reader, "m_appMinorVersion", app[1]);
+            SetField(reader, "m_bootMajorVersion", boot[0]);
+            SetField(reader, "m_bootMinorVersion", boot[1]);
+
+            Assert.True(reader.ShouldUpdateApplication(1, 1));
+            Assert.False(reader.ShouldUpdateApplication(1, 2));
+            Assert.False(reader.ShouldUpdateApplication(2, 0));
+            Assert.False(reader.ShouldUpdateApplication(0, 0));
+            Assert.True(reader.ShouldUpdateBootLoader(1, 0));
+            Assert.False(reader.ShouldUpdateBootLoader(1, 1));
+
+            uint major = 0, minor = 0;
+            Assert.False(NxIMUFirmwareReader.GetVersionFromFile(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()), ref major, ref minor));
         }
 
         static void DeviceReports(uint state, float percent)
