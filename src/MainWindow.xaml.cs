@@ -117,6 +117,7 @@ namespace WelmeTia
             {
                 bool isCamera = type == NxTracking.TrackerType.TrackerCamera;
                 imgPreview.Visibility = isCamera ? Visibility.Visible : Visibility.Collapsed;
+                lblCameraError.Visibility = imgPreview.Visibility;
                 pnlImuDevice.Visibility = isCamera ? Visibility.Collapsed : Visibility.Visible;
                 if (isCamera)
                 {
@@ -178,7 +179,10 @@ namespace WelmeTia
         {
             try
             {
-                imgPreview.Source = m_CameraPreviewImage.GetPreviewImage().Source;
+                NxTracking.CameraPreviewImage.PreviewImage image = m_CameraPreviewImage.GetPreviewImage();
+                imgPreview.Source = image.Source;
+                lblCameraError.Content = image.ErrorCode == NxTracking.CameraPreviewImage.CameraErrorCode.ERROR_CODE_SUCCESS ? "" :
+                    string.Format(AppHelper.GetResource("Camera_Error_Text"), image.ErrorCode);
             }
             catch (Exception ex)
             {
