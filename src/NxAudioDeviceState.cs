@@ -19,6 +19,7 @@ namespace WelmeTia
             get { return m_Value; }
             set 
             {
+                m_Value = value;
                 if (ValueChanged != null)
                 {
                     ValueChanged(this, value);

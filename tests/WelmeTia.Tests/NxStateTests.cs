@@ -37,6 +37,7 @@ namespace WelmeTia.Tests
             state.ValueChanged += (sender, value) => m_Values.Add(value);
 
             Assert.True(TestApi.PumpUntil(() => m_Values.Count == 1));
+            Assert.Equal(1, state.Value);
             MaxxAudioProAPI.SetValue(APIValueType.NxDisableState, 0);
             Assert.Equal(new[] { 1, 0 }, m_Values);
         }
