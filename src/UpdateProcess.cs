@@ -185,8 +185,15 @@ namespace WelmeTia
                 UpdatesResult response = new UpdatesResult() { Status = UpdatesStatus.ConnectionError };
                 if (e.Error == null)
                 {
-                    string result = Encoding.UTF8.GetString(e.Result);
-                    response = GetResponseResult(result);
+                    try
+                    {
+                        string result = Encoding.UTF8.GetString(e.Result);
+                        response = GetResponseResult(result);
+                    }
+                    catch (Exception ex)
+                    {
+                        AppHelper.LogAppend(ex);
+                    }
                 }
                 CheckUpdatesCompleted(response);
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using UpdateServer;
 using Xunit;
@@ -70,6 +71,32 @@ namespace WelmeTia.Tests
 
             Assert.True(done.Wait(10000));
             Assert.Equal(UpdateProcess.UpdatesStatus.HasUpdates, result.Status);
+        }
+
+        [Fact]
+        public void CheckUpdatesAsyncWithAnAnswerThatIsNoJsonCompletesAsAConnectionError()
+        {
+            HttpListener listener = new HttpListener();
+            listener.Prefixes.Add(m_Address);
+            listener.Start();
+            listener.BeginGetContext(r =>
+            {
+                HttpListenerContext context = listener.EndGetContext(r);
+                byte[] data = Encoding.UTF8.GetBytes("<html>");
+                context.Response.OutputStream.Write(data, 0, data.Length);
+                context.Response.Close();
+            }, null);
+            UpdateProcess.UpdatesResult result = null;
+            ManualResetEventSlim done = new ManualResetEventSlim();
+            UpdateProcess process = new UpdateProcess();
+            process.CheckUpdatesCompleted += r => { result = r; done.Set(); };
+
+            process.CheckUpdatesAsync();
+
+            bool completed = done.Wait(10000);
+            listener.Close();
+            Assert.True(completed);
+            Assert.Equal(UpdateProcess.UpdatesStatus.ConnectionError, result.Status);
         }
     }
 }
