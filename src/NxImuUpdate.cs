@@ -437,11 +437,11 @@ namespace WelmeTia
             if (ImuUpdateMsg.ShowDialog(AppHelper.GetResource("IMU_UPDATE_Fail"), ImuUpdateMsg.ImuUpdateDlgType.OkHelp))
             {
                 AppHelper.LogAppend(string.Format("{0} OTAU failed, User pressed okay on failed message.", "MiroRen"));
-
-                // reset the all the boolean logic as update has terminated
-                ResetAfterUpdateDone();
                 AppHelper.DisplayBluetoothSettings();
             }
+
+            // reset the all the boolean logic as update has terminated
+            ResetAfterUpdateDone();
         }
 
         // common part while reported update stopped msg
@@ -557,7 +557,7 @@ namespace WelmeTia
 
             if (IsProgressDlgRunning())
             {
-                updateStatus = new NxIMUDevice.ImuUpdateStatus((uint)ImuUpdateState.eNxLostConnection, 0);
+                updateStatus = new NxIMUDevice.ImuUpdateStatus((uint)ImuUpdateState.eNxUpdateFailed, 0);
                 AppHelper.LogAppend(string.Format("OTAU Could not complete second step as user did not reset device."));
             }
             else
@@ -707,9 +707,9 @@ namespace WelmeTia
                         ResetAfterUpdateDone();
                         AppHelper.LogAppend(string.Format("{0} OTAU progress dialog closed with true.", "MiroRen"));
                     }
-                }
 
-                m_ImuUpdateProgressDlg = null;
+                    m_ImuUpdateProgressDlg = null;
+                }
             }
             catch (Exception)
             {

@@ -61,8 +61,7 @@ namespace MaxxAudioPro
         eNxUpdateStopped,
         eNxRecoverySucceeded,
         eNxRecoveryFailed,
-        eNxResetDevice,
-        eNxLostConnection
+        eNxResetDevice
     }
 
     public delegate void ValueChangedDelegate(APIValueType type, double value);
