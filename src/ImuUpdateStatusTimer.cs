@@ -40,6 +40,7 @@ namespace WelmeTia
 
         public void Start()
         {
+            m_LastImuUpdateStatusSent = DateTime.Now;
             m_ImuUpdateStatusTimer.Start();
             m_IsRunning = true;
         }
