@@ -284,6 +284,7 @@ namespace WelmeTia
             HeadTrackingData headTrackingData = new HeadTrackingData();
             var mmfView = System.IO.MemoryMappedFiles.MemoryMappedFile.OpenExisting(smName, System.IO.MemoryMappedFiles.MemoryMappedFileRights.Read);
             long structSize = headTrackingData.GetSize();
+            using (mmfView)
             using (var view = mmfView.CreateViewStream(0, structSize, System.IO.MemoryMappedFiles.MemoryMappedFileAccess.Read))
             using (var reader = new System.IO.BinaryReader(view))
             {
