@@ -84,7 +84,7 @@ namespace WelmeTia
                     float[] values = MaxxAudioProAPI.GetMeter(type);
                     if (values != null)
                     {
-                        meter.SetMeterValus(values);
+                        meter.SetMeterValues(values);
                     }
                 }
                 catch (Exception ex)

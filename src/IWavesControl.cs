@@ -20,6 +20,6 @@ namespace WelmeTia
     public interface IWavesMeter
     {
         double Resolution { get; set; }
-        void SetMeterValus(float[] values);
+        void SetMeterValues(float[] values);
     }
 }

@@ -42,7 +42,7 @@ namespace WelmeTia
 
         // Special Class to Pass by reference to Unamanged Memory
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        public struct ImuUpdateFirmaware
+        public struct ImuUpdateFirmware
         {
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = MaxSize.MAX_PATH)]
             public string strBootImagePath;
@@ -110,10 +110,10 @@ namespace WelmeTia
                 ulong ulNumBytesFilled = 0;
                 bool bOK = APIConnector.GetChunk(chunkValueType, pChunk, ref ulNumBytesFilled);
                 // m_nCount,m_List
-                int nErrBytes = (int)ulNumBytesFilled;
-                if (bOK && (nErrBytes > 0))
+                int nNumBytes = (int)ulNumBytesFilled;
+                if (bOK && (nNumBytes > 0))
                 {
-                    pChunk = Marshal.AllocHGlobal(nErrBytes);
+                    pChunk = Marshal.AllocHGlobal(nNumBytes);
                     if (APIConnector.GetChunk(chunkValueType, pChunk, ref ulNumBytesFilled))
                     {
                         // get our count
@@ -146,9 +146,9 @@ namespace WelmeTia
                 // We need to Marshal this one          
                 ChunkValueType chunkValueType = ChunkValueType.NxIMUFirmwareAppVersion;
                 IntPtr pChunk = IntPtr.Zero;
-                int nErrSize = Marshal.SizeOf(new IMUFirmwareAppVersion());
-                ulong ulNumBytesFilled = (ulong)nErrSize;
-                pChunk = Marshal.AllocHGlobal(nErrSize);
+                int nSize = Marshal.SizeOf(new IMUFirmwareAppVersion());
+                ulong ulNumBytesFilled = (ulong)nSize;
+                pChunk = Marshal.AllocHGlobal(nSize);
                 if (APIConnector.GetChunk(chunkValueType, pChunk, ref ulNumBytesFilled))
                 {
                     firmwareAppVersion = (IMUFirmwareAppVersion)Marshal.PtrToStructure(pChunk, typeof(IMUFirmwareAppVersion));
@@ -170,9 +170,9 @@ namespace WelmeTia
                 // We need to Marshal this one          
                 ChunkValueType chunkValueType = ChunkValueType.NxIMUFirmwareBootVersion;
                 IntPtr pChunk = IntPtr.Zero;
-                int nErrSize = Marshal.SizeOf(new IMUFirmwareBootVersion());
-                ulong ulNumBytesFilled = (ulong)nErrSize;
-                pChunk = Marshal.AllocHGlobal(nErrSize);
+                int nSize = Marshal.SizeOf(new IMUFirmwareBootVersion());
+                ulong ulNumBytesFilled = (ulong)nSize;
+                pChunk = Marshal.AllocHGlobal(nSize);
                 if (APIConnector.GetChunk(chunkValueType, pChunk, ref ulNumBytesFilled))
                 {
                     firmwareBootVersion = (IMUFirmwareBootVersion)Marshal.PtrToStructure(pChunk, typeof(IMUFirmwareBootVersion));
@@ -195,9 +195,9 @@ namespace WelmeTia
                 // We need to Marshal this one          
                 ChunkValueType chunkValueType = ChunkValueType.NxIMUStatusUpdateFirmware;
                 IntPtr pChunk = IntPtr.Zero;
-                int nErrSize = Marshal.SizeOf(new ImuUpdateStatus());
-                ulong ulNumBytesFilled = (ulong)nErrSize;
-                pChunk = Marshal.AllocHGlobal(nErrSize);
+                int nSize = Marshal.SizeOf(new ImuUpdateStatus());
+                ulong ulNumBytesFilled = (ulong)nSize;
+                pChunk = Marshal.AllocHGlobal(nSize);
                 if (APIConnector.GetChunk(chunkValueType, pChunk, ref ulNumBytesFilled))
                 {
                     imuUpdateStatus = (ImuUpdateStatus)Marshal.PtrToStructure(pChunk, typeof(ImuUpdateStatus));                    
@@ -214,7 +214,7 @@ namespace WelmeTia
         public static bool UpdateFirmware(string appFirmwareImgPath, string bootFirmwareImgPath)
         {
 
-            ImuUpdateFirmaware sendFirmwarePath = new ImuUpdateFirmaware();
+            ImuUpdateFirmware sendFirmwarePath = new ImuUpdateFirmware();
             sendFirmwarePath.strBootImagePath = bootFirmwareImgPath;
             sendFirmwarePath.strAppImagePath = appFirmwareImgPath;
 
@@ -249,32 +249,32 @@ namespace WelmeTia
         public static bool SetIMUDeviceName(int index, string name)
         {
             char[] nameArray = TextToChars(name, MAX_IMUDEVICE_UUID_LENGTH);
-            IMUDeviceState iMUDeviceState = new IMUDeviceState()
+            IMUDeviceState imuDeviceState = new IMUDeviceState()
             {
                 Index = (uint)index,
                 BLEName = nameArray
             };
-            return APIConnector.SetChunk(ChunkValueType.NxIMUDeviceName, iMUDeviceState);
+            return APIConnector.SetChunk(ChunkValueType.NxIMUDeviceName, imuDeviceState);
         }
 
         public static bool SetIMUDeviceAutoCalibration(int index)
         {
-            IMUDeviceState iMUDeviceState = new IMUDeviceState()
+            IMUDeviceState imuDeviceState = new IMUDeviceState()
             {
                 Index = (uint)index, 
                 State = true
             };
-            return APIConnector.SetChunk(ChunkValueType.NxIMUDeviceAutoCalibration, iMUDeviceState);
+            return APIConnector.SetChunk(ChunkValueType.NxIMUDeviceAutoCalibration, imuDeviceState);
         }
 
         public static bool SetIMUDeviceIdentify(int index)
         {
-            IMUDeviceState iMUDeviceState = new IMUDeviceState()
+            IMUDeviceState imuDeviceState = new IMUDeviceState()
             {
                 Index = (uint)index
                 , State = true
             };
-            return APIConnector.SetChunk(ChunkValueType.NxIMUDeviceIdentify, iMUDeviceState);
+            return APIConnector.SetChunk(ChunkValueType.NxIMUDeviceIdentify, imuDeviceState);
         }
 
         public static HeadTrackingData GetHeadTrackingData()
@@ -282,10 +282,10 @@ namespace WelmeTia
 
             string smName = "Global\\NxAPOSharedMemoryName";
             HeadTrackingData headTrackingData = new HeadTrackingData();
-            var mmfView = System.IO.MemoryMappedFiles.MemoryMappedFile.OpenExisting(smName, System.IO.MemoryMappedFiles.MemoryMappedFileRights.Read);
+            var memoryMappedFile = System.IO.MemoryMappedFiles.MemoryMappedFile.OpenExisting(smName, System.IO.MemoryMappedFiles.MemoryMappedFileRights.Read);
             long structSize = headTrackingData.GetSize();
-            using (mmfView)
-            using (var view = mmfView.CreateViewStream(0, structSize, System.IO.MemoryMappedFiles.MemoryMappedFileAccess.Read))
+            using (memoryMappedFile)
+            using (var view = memoryMappedFile.CreateViewStream(0, structSize, System.IO.MemoryMappedFiles.MemoryMappedFileAccess.Read))
             using (var reader = new System.IO.BinaryReader(view))
             {
                 var content = reader.ReadBytes((int)reader.BaseStream.Length);

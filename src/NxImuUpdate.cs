@@ -143,9 +143,9 @@ namespace WelmeTia
         // set the rest of the updates flags
         private int GetRequiredUpdates()
         {
-            m_nUpdateType = GetBootFirmwaredUpdate();
+            m_nUpdateType = GetBootFirmwareUpdate();
 
-            m_nUpdateType |= GetAppFirmwaredUpdate();
+            m_nUpdateType |= GetAppFirmwareUpdate();
 
             m_nCurrentUpdate = 0;
 
@@ -155,7 +155,7 @@ namespace WelmeTia
         }
 
         // member to read the app version, and see if application firmware need to be updated
-        private EUpdateType GetAppFirmwaredUpdate()
+        private EUpdateType GetAppFirmwareUpdate()
         {
             EUpdateType updType = GetForceUpdateFlag();
 
@@ -191,7 +191,7 @@ namespace WelmeTia
         }
 
         // member to read the boot version, and see if boot firmware need to be updated
-        private EUpdateType GetBootFirmwaredUpdate()
+        private EUpdateType GetBootFirmwareUpdate()
         {
             EUpdateType updType = GetForceUpdateFlag();
 
@@ -253,7 +253,7 @@ namespace WelmeTia
 
                     // setting the current status flag
                     m_nCurrentUpdate++;
-                    StartQueringUpdateStatus();
+                    StartQueryingUpdateStatus();
                 }
                 else
                 {
@@ -313,7 +313,7 @@ namespace WelmeTia
         }
 
         // start querying update status
-        private void StartQueringUpdateStatus()
+        private void StartQueryingUpdateStatus()
         {
             // remove the old update status event, just a safe play
             if(m_UpdateStatus != null)

@@ -267,7 +267,7 @@ namespace WelmeTia
                 APIConnector.LoadControlMeterType(this, MaxxAudioPro.APIMeterValueType.Meter_NX_IconHeadPosition);
             }
 
-            public void SetMeterValus(float[] values)
+            public void SetMeterValues(float[] values)
             {
                 values[1] = values[1] * -1;
                 values[2] = values[2] * -1;
@@ -420,7 +420,7 @@ namespace WelmeTia
                 }
             }
 
-            public void SetMeterValus(float[] values)
+            public void SetMeterValues(float[] values)
             {
                 if(m_NXPowerStatus.Value == true) //camera power is on
                 {

@@ -147,13 +147,13 @@ namespace WelmeTia
             if (m_UpdateRemindmeTimer == null)
             {
                 m_UpdateRemindmeTimer = new DispatcherTimer();
-                m_UpdateRemindmeTimer.Tick += m_UpdateRemindmeTimerTimer_Tick;
+                m_UpdateRemindmeTimer.Tick += UpdateRemindmeTimer_Tick;
                 m_UpdateRemindmeTimer.Interval = new TimeSpan(14, 0, 0, 0, 0);   // 14 days
             }
             m_UpdateRemindmeTimer.Start();
         }
 
-        private static void m_UpdateRemindmeTimerTimer_Tick(object sender, EventArgs e)
+        private static void UpdateRemindmeTimer_Tick(object sender, EventArgs e)
         {
             try
             {
