@@ -248,7 +248,7 @@ namespace WelmeTia
 
         public static bool SetIMUDeviceName(int index, string name)
         {
-            char[] nameArray = TextToChars(name, MAX_IMUDEVICE_UUID_LENGTH);
+            char[] nameArray = TextToChars(name, MAX_IMUDEVICE_NAME_LENGTH);
             IMUDeviceState imuDeviceState = new IMUDeviceState()
             {
                 Index = (uint)index,

@@ -501,7 +501,7 @@ namespace WelmeTia
             m_IsIMUReset = false;
 
             // give the user 40 sec to reset the device
-            m_IMUResetTimer = new Timer(new TimerCallback(OnIMUResetTimedEvent), this, (int)TimeSpan.FromMinutes(40.0 / 60).TotalMilliseconds, Timeout.Infinite);
+            m_IMUResetTimer = new Timer(new TimerCallback(OnIMUResetTimedEvent), this, (int)TimeSpan.FromSeconds(40).TotalMilliseconds, Timeout.Infinite);
 
             m_ImuUpdateProgressDlg.updateProgress(ImuUpdateProgress.UpdateProgressState.FirstStepCompleted);
             AppHelper.LogAppend(string.Format("{0} OTAU first step succeeded, second step started.", "MiroRen"));

@@ -91,13 +91,10 @@ namespace WelmeTia
             public CameraPreviewImage.PreviewImage GetPreviewImage()
             {
                 string mapName = m_MiroRenImageMemory;
-                int w = 640;
-                int h = 480;
-                int ch = 3;
 
                 CameraInfo info = GetCameraInfoData(mapName);
-                byte[] data = GetPreviewImageData(mapName, w, h, ch);
-                BitmapSource image = BitmapSourceFromArray(data, w, h, ch);
+                byte[] data = GetPreviewImageData(mapName, PreviewImage.Width, PreviewImage.Height, PreviewImage.Channels);
+                BitmapSource image = BitmapSourceFromArray(data, PreviewImage.Width, PreviewImage.Height, PreviewImage.Channels);
                 CameraErrorCode errorCode = (CameraErrorCode)info.ErrorCode;
 
                 PreviewImage previewImage = new PreviewImage()
