@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Threading;
-using WelmeTia;
 
 namespace WelmeTia
 {
@@ -22,14 +21,13 @@ namespace WelmeTia
         {
             try
             {
-                m_ImuUpdateStatusTimer = null;
                 m_ImuUpdateStatusTimer = new DispatcherTimer(DispatcherPriority.Background);
                 m_ImuUpdateStatusTimer.Tick += new EventHandler(NxImuUpdateStatusTimer_Tick);
                 m_ImuUpdateStatusTimer.Interval = new TimeSpan(0, 0, 0, 0, 550);
             }
             catch (Exception ex)
             {
-                WelmeTia.AppHelper.ErrorHandler(ex, true);
+                AppHelper.ErrorHandler(ex, true);
             }
         }
 
@@ -84,7 +82,7 @@ namespace WelmeTia
 
         private void TimeOutIfStatusNotReceived()
         {
-            if (System.DateTime.Now - m_LastImuUpdateStatusSent > TimeSpan.FromMinutes(MAX_TIME_TO_WAIT_FOR_STATUS))
+            if (DateTime.Now - m_LastImuUpdateStatusSent > TimeSpan.FromMinutes(MAX_TIME_TO_WAIT_FOR_STATUS))
             {
                 m_ImuUpdateStatus.m_nState = NO_STATUS_RECEIVED_AFTER_MAX_WAIT;
                 m_ImuUpdateStatus.m_fPercentCompleted = 0;

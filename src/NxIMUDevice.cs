@@ -106,7 +106,7 @@ namespace WelmeTia
             {
                 // We need to Marshal this one          
                 ChunkValueType chunkValueType = ChunkValueType.NxIMUDeviceList;
-                IntPtr pChunk = (IntPtr)0;
+                IntPtr pChunk = IntPtr.Zero;
                 ulong ulNumBytesFilled = 0;
                 bool bOK = APIConnector.GetChunk(chunkValueType, pChunk, ref ulNumBytesFilled);
                 // m_nCount,m_List

@@ -28,18 +28,13 @@ namespace WelmeTia
                 using (FileStream fileStream = new FileStream(firmwarePath, FileMode.Open, FileAccess.Read))                
                 {
                     byte[] bytes = new byte[BUFF_SIZE_TO_READ_VERSION]; 
-                    int length = BUFF_SIZE_TO_READ_VERSION;
-                    if (fileStream.Read(bytes, 0, length) > 0)
+                    if (fileStream.Read(bytes, 0, BUFF_SIZE_TO_READ_VERSION) > 0)
                     { // Minor version is at 16 and major version is at 17                            
-                        minorVersion = (UInt32)bytes[MINOR_VERSION_OFFSET];
-                        majorVersion = (UInt32)bytes[MAJOR_VERSION_OFFSET];
+                        minorVersion = bytes[MINOR_VERSION_OFFSET];
+                        majorVersion = bytes[MAJOR_VERSION_OFFSET];
                         bRetCode = true;
                     }
                 }
-            }
-            catch (FileNotFoundException exp)
-            {
-                AppHelper.LogAppend(exp);
             }
             catch (Exception exc)
             {

@@ -88,7 +88,7 @@ namespace WelmeTia
 
             if (m_IsUpdateRunning)
             {
-                AppHelper.LogAppend(string.Format("OTAU is already running."));
+                AppHelper.LogAppend("OTAU is already running.");
             }
 
             return m_IsUpdateRunning;
@@ -249,7 +249,7 @@ namespace WelmeTia
                 // asking device to update firmware and based on return value log messages and fire events
                 if (NxIMUDevice.UpdateFirmware(strApp, strBoot))
                 {
-                    AppHelper.LogAppend(string.Format("OTAU Started updating firmware..."));
+                    AppHelper.LogAppend("OTAU Started updating firmware...");
 
                     // setting the current status flag
                     m_nCurrentUpdate++;
@@ -257,7 +257,7 @@ namespace WelmeTia
                 }
                 else
                 {
-                    AppHelper.LogAppend(string.Format("OTAU Could not fire first step of OTAU, may be RCF exception occurred or IMU is not connected..."));
+                    AppHelper.LogAppend("OTAU Could not fire first step of OTAU, may be RCF exception occurred or IMU is not connected...");
 
                     // reset the all the boolean logic as update has terminated
                     ResetAfterUpdateDone();
@@ -290,7 +290,7 @@ namespace WelmeTia
         {
             // Expressed with bitwise operation, as application may be both,
             string strApp = "";
-            if ((int)(EUpdateType.App & m_nUpdateType) != 0)
+            if ((EUpdateType.App & m_nUpdateType) != 0)
             {
                 // try getting firmware app update path
                 strApp = m_ImuFirmwareReader.GetAppFirmwarePath();
@@ -303,7 +303,7 @@ namespace WelmeTia
         {
             // Expressed with bitwise operation, as application may be both,
             string strBoot = "";
-            if ((int)(EUpdateType.Boot & m_nUpdateType) != 0)
+            if ((EUpdateType.Boot & m_nUpdateType) != 0)
             {
                 // try getting firmware boot update path
                 strBoot = m_ImuFirmwareReader.GetBootFirmwarePath();
@@ -539,11 +539,11 @@ namespace WelmeTia
 
                 m_IsIMUReset = false;
 
-                AppHelper.LogAppend(string.Format("OTAU User reset the Nx Tracker Second step started..."));
+                AppHelper.LogAppend("OTAU User reset the Nx Tracker Second step started...");
             }
             else
             {
-                AppHelper.LogAppend(string.Format("OTAU Could not fire second step of OTAU. Update Firmware call for Second update failed..."));
+                AppHelper.LogAppend("OTAU Could not fire second step of OTAU. Update Firmware call for Second update failed...");
 
                 // reset the all the boolean logic as update has terminated
                 ResetAfterUpdateDone();
@@ -558,12 +558,12 @@ namespace WelmeTia
             if (IsProgressDlgRunning())
             {
                 updateStatus = new NxIMUDevice.ImuUpdateStatus((uint)ImuUpdateState.eNxUpdateFailed, 0);
-                AppHelper.LogAppend(string.Format("OTAU Could not complete second step as user did not reset device."));
+                AppHelper.LogAppend("OTAU Could not complete second step as user did not reset device.");
             }
             else
             {
                 updateStatus = new NxIMUDevice.ImuUpdateStatus((uint)ImuUpdateState.eNxUpdateStopped, 0);
-                AppHelper.LogAppend(string.Format("OTAU Could not complete second step as user canceled at second step i.e. when reset device asked."));
+                AppHelper.LogAppend("OTAU Could not complete second step as user canceled at second step i.e. when reset device asked.");
             }
 
             // let the callback know for the change in status, and handle from there
@@ -638,11 +638,11 @@ namespace WelmeTia
         {
             if (NxIMUDevice.CancelUpdateFirmware())
             {
-                AppHelper.LogAppend(string.Format("OTAU Send request to cancel update firmware..."));
+                AppHelper.LogAppend("OTAU Send request to cancel update firmware...");
             }
             else
             {
-                AppHelper.LogAppend(string.Format("OTAU Could not cancel update firmware..."));
+                AppHelper.LogAppend("OTAU Could not cancel update firmware...");
             }
         }
 

@@ -66,7 +66,7 @@ namespace WelmeTia
                 // the change is published only once loading has finished
                 if (ValueChanged != null && m_IsLoaded)
                 {
-                    ValueChanged(this, value); ;
+                    ValueChanged(this, value);
                 }
             }
         }

@@ -88,12 +88,10 @@ namespace WelmeTia
                 m_InfoSize = GetInfoSize();
             }
 
-            public CameraPreviewImage.PreviewImage GetPreviewImage()
+            public PreviewImage GetPreviewImage()
             {
-                string mapName = m_MiroRenImageMemory;
-
-                CameraInfo info = GetCameraInfoData(mapName);
-                byte[] data = GetPreviewImageData(mapName, PreviewImage.Width, PreviewImage.Height, PreviewImage.Channels);
+                CameraInfo info = GetCameraInfoData(m_MiroRenImageMemory);
+                byte[] data = GetPreviewImageData(m_MiroRenImageMemory, PreviewImage.Width, PreviewImage.Height, PreviewImage.Channels);
                 BitmapSource image = BitmapSourceFromArray(data, PreviewImage.Width, PreviewImage.Height, PreviewImage.Channels);
                 CameraErrorCode errorCode = (CameraErrorCode)info.ErrorCode;
 
@@ -108,9 +106,7 @@ namespace WelmeTia
 
             public CameraErrorCode GetErrorCode()
             {
-                string mapName = m_MiroRenImageMemory;
-
-                CameraInfo info = GetCameraInfoData(mapName);
+                CameraInfo info = GetCameraInfoData(m_MiroRenImageMemory);
 
                 return (CameraErrorCode)info.ErrorCode;
             }

@@ -172,9 +172,8 @@ namespace WelmeTia
 
         private static void ShowUpdateDialog(string downloadUrl)
         {
-            System.Windows.Application app = System.Windows.Application.Current;
             Update dlg = new Update(downloadUrl);
-            dlg.Owner = app.MainWindow;
+            dlg.Owner = Application.Current.MainWindow;
             dlg.ShowDialog(); 
         }
 

@@ -71,12 +71,10 @@ namespace WelmeTia.Controls
         void SetValueText(bool value)
         {
 
-            // Is the call coming from a different threat - prohibited
-            Dispatcher _dispatcher = Dispatcher;
-
-            if (!_dispatcher.CheckAccess())
+            // a call from another thread is handed to the control's own thread
+            if (!Dispatcher.CheckAccess())
             {
-                _dispatcher.Invoke(DispatcherPriority.Normal, new System.Action(() => {
+                Dispatcher.Invoke(DispatcherPriority.Normal, new System.Action(() => {
                     SetValueTextDispatcher(value);
                 }));
                 return;

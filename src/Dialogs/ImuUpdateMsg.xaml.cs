@@ -16,9 +16,7 @@ namespace WelmeTia.Dialogs
 
 			ImuUpdateMsg iuMsg = new ImuUpdateMsg(Msg, Type);
 			iuMsg.Owner = App.Current.MainWindow;
-			if (iuMsg.ShowDialog() == true)
-				return true;
-			return false;
+			return iuMsg.ShowDialog() == true;
 		}
 
 		private bool m_imuUpdateFailed = false;
