@@ -1,8 +1,5 @@
 using System;
 using System.IO;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Resources;
 
 namespace WelmeTia
 {

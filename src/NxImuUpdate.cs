@@ -1,21 +1,9 @@
 using System;
-using System.Linq;
 using System.Threading;
 using MaxxAudioPro;
 using WelmeTia.Dialogs;
-using WelmeTia;
 using System.IO;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Windows.Media.Animation;
-using System.Web.Script.Serialization;
-using System.Windows.Interop;
-using System.IO.Ports;
 using System.Windows;
-using System.Windows.Automation;
-using System.Runtime.ConstrainedExecution;
-using System.Windows.Media.Effects;
-using Microsoft.Win32;
 using System.Windows.Threading;
 
 namespace WelmeTia
@@ -28,7 +16,7 @@ namespace WelmeTia
         // file on the desktop forcing a two step update, for testing
         private const string FORCE_TWO_STEP_UPDATE = "ForceOTAU.2";
 
-        //Moved path calculation to one static place
+        // the force files' paths on the desktop
         private static string m_strDesktopPath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
         private static string m_strForceOneStepUpdatePath = m_strDesktopPath + "\\" + FORCE_ONE_STEP_UPDATE;
         private static string m_strForceTwoStepUpdatePath = m_strDesktopPath + "\\" + FORCE_TWO_STEP_UPDATE;
@@ -54,13 +42,13 @@ namespace WelmeTia
         // member will help to give 40 sec, after first update to reset the nx
         private Timer m_IMUResetTimer;
 
-        // specifying variable name better
+        // set once the nx has been reset after the first step
         private bool m_IsIMUReset;
 
         // member to hold Timer for IMU update polling
         private ImuUpdateStatusTimer m_UpdateStatus;
 
-        // class member getting firmware from resource to write app and boot firmware
+        // reads the app and boot firmware files beside the program
         private NxIMUFirmwareReader m_ImuFirmwareReader = new NxIMUFirmwareReader();
 
         // OTAU Progress dialogue box
@@ -288,7 +276,7 @@ namespace WelmeTia
 
         private string GetAppFirmwarePath()
         {
-            // Expressed with bitwise operation, as application may be both,
+            // a bit test, as Both holds App and Boot
             string strApp = "";
             if ((EUpdateType.App & m_nUpdateType) != 0)
             {
@@ -301,7 +289,7 @@ namespace WelmeTia
         // same as above
         private string GetBootFirmwarePath()
         {
-            // Expressed with bitwise operation, as application may be both,
+            // a bit test, as Both holds App and Boot
             string strBoot = "";
             if ((EUpdateType.Boot & m_nUpdateType) != 0)
             {

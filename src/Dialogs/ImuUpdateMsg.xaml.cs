@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Input;
-using WelmeTia.Controls;
 using System;
 using System.Diagnostics;
 

@@ -1,10 +1,6 @@
 using System;
-using System.Threading;
 using System.Diagnostics;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using WelmeTia.Controls;
 namespace WelmeTia.Dialogs
 {
     /// <summary>
