@@ -8,7 +8,7 @@ namespace WelmeTia
         public event IntValueChangedDelegate ValueChanged;
         public double Resolution { get; set; }
 
-        public Boolean IsAppInitialized
+        public Boolean IsAppJustInitialized
         {
             get { return m_bIsApplicationJustInitialized; }
         }
